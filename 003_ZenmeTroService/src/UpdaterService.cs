@@ -5,6 +5,9 @@ namespace ZenmeTro.Service;
 
 internal sealed partial class UpdaterService : ServiceBase
 {
+    private ClientEngine engine;
+    private LocalPipeServer pipe;
+
     public UpdaterService()
     {
         ServiceName = "ZenmeTroUpdater";
