@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using ZenmeTro.Core;
 using Xunit;
 
@@ -14,12 +15,12 @@ public sealed class ProtocolTests
     private static UpdateResult Check(HttpResponseMessage response) { using var protocol = new UpdateProtocol(new Handler(_ => response)); return protocol.CheckAsync(EngineTests.Config(), CancellationToken.None, InstallationIdentity.Create()).Result; }
 
     [Fact]
-    public void UpdateRequestCarriesTheHostnameCredentialsAndInstallation()
+    public async Task UpdateRequestCarriesTheHostnameCredentialsAndInstallation()
     {
         HttpRequestMessage seen = null;
         var identity = InstallationIdentity.Create();
         using var protocol = new UpdateProtocol(new Handler(request => { seen = request; return Handler.Text("nochg 203.0.113.25"); }));
-        var result = protocol.CheckAsync(EngineTests.Config(), CancellationToken.None, identity).Result;
+        var result = await protocol.CheckAsync(EngineTests.Config(), CancellationToken.None, identity);
         Assert.Equal((true, "203.0.113.25"), (result.Success, result.Ip));
         Assert.Equal("https://update.dynhost.example/nic/update?hostname=home.dynhost.example", seen.RequestUri.AbsoluteUri);
         Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:ddns-secret")), seen.Headers.Authorization.ToString());

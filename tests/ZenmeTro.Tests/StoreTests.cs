@@ -3,6 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using ZenmeTro.Core;
 using Xunit;
 
@@ -70,13 +71,13 @@ public sealed class StoreTests : IDisposable
     }
 
     [Fact]
-    public void PipeFramesRoundTripAndRefuseBadLengthsBeforeReading()
+    public async Task PipeFramesRoundTripAndRefuseBadLengthsBeforeReading()
     {
         var stream = new MemoryStream();
-        PipeFrames.WriteAsync(stream, "{\"Operation\":\"status\"}", CancellationToken.None).Wait();
+        await PipeFrames.WriteAsync(stream, "{\"Operation\":\"status\"}", CancellationToken.None);
         stream.Position = 0;
-        Assert.Equal("{\"Operation\":\"status\"}", PipeFrames.ReadAsync(stream, CancellationToken.None).Result);
+        Assert.Equal("{\"Operation\":\"status\"}", await PipeFrames.ReadAsync(stream, CancellationToken.None));
         foreach (int length in new[] { 1, 16385 })
-            Assert.Throws<InvalidDataException>(() => PipeFrames.ReadAsync(new MemoryStream(BitConverter.GetBytes(length)), CancellationToken.None).GetAwaiter().GetResult());
+            await Assert.ThrowsAsync<InvalidDataException>(() => PipeFrames.ReadAsync(new MemoryStream(BitConverter.GetBytes(length)), CancellationToken.None));
     }
 }

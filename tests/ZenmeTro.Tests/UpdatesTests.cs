@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using ZenmeTro.Core;
 using Xunit;
 
@@ -29,22 +30,22 @@ public sealed class UpdatesTests : IDisposable
         ? Handler.Text(Product.Json().Serialize(release) + padding)
         : request.RequestUri.AbsoluteUri == release.X64.Url ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Installer) } : new HttpResponseMessage(HttpStatusCode.NotFound));
 
-    private static Exception Failure(System.Threading.Tasks.Task task) => Assert.ThrowsAny<Exception>(() => task.GetAwaiter().GetResult());
+    private static Exception Failure(Task task) => Assert.ThrowsAny<Exception>(() => task.GetAwaiter().GetResult());
 
     [Fact]
-    public void CheckAcceptsAValidManifest()
+    public async Task CheckAcceptsAValidManifest()
     {
         using var updates = Serving(Release());
-        var release = updates.CheckAsync(CancellationToken.None).Result;
+        var release = await updates.CheckAsync(CancellationToken.None);
         Assert.Equal(("1.1.0", Hash), (release.Version, release.X64.Sha256));
     }
 
     [Fact]
-    public void DownloadWritesAVerifiedInstaller()
+    public async Task DownloadWritesAVerifiedInstaller()
     {
         int last = 0;
         using var updates = Serving(Release());
-        updates.DownloadAsync(Release(), true, "1.0.0", file, new SyncProgress(percent => last = percent), CancellationToken.None).Wait();
+        await updates.DownloadAsync(Release(), true, "1.0.0", file, new SyncProgress(percent => last = percent), CancellationToken.None);
         SoftwareUpdates.VerifyInstaller(file, Release().X64);
         Assert.Equal(Installer, File.ReadAllBytes(file));
         Assert.Equal(100, last);
