@@ -13,6 +13,7 @@ public sealed class EngineTests : IDisposable
     private const string Sid = "S-1-5-21-1";
     private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
     private DateTime now = new(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    private int calls;
 
     public void Dispose() => Directory.Delete(folder, true);
 
@@ -29,6 +30,16 @@ public sealed class EngineTests : IDisposable
         var reply = Send(engine, "setup", newPassword: "app-password", config: Config(), admin: true);
         Assert.True(reply.Ok, reply.Error);
         token = reply.Token;
+        return engine;
+    }
+
+    /// <summary>
+    /// A set-up engine with its check loop running, whose update server answers the numbered call.
+    /// </summary>
+    private ClientEngine Running(out string token, Func<int, Task<HttpResponseMessage>> answer)
+    {
+        var engine = SetUp(out token, new Handler(_ => answer(Interlocked.Increment(ref calls))));
+        engine.Start();
         return engine;
     }
 
@@ -75,9 +86,7 @@ public sealed class EngineTests : IDisposable
     [Fact]
     public void SaveStoresANewHostnameAndKeepsPasswordsAndPause()
     {
-        int calls = 0;
-        using var engine = SetUp(out string token, new Handler(_ => { Interlocked.Increment(ref calls); return Handler.Text("good 203.0.113.25"); }));
-        engine.Start();
+        using var engine = Running(out string token, _ => Task.FromResult(Handler.Text("good 203.0.113.25")));
         WaitFor(() => engine.Snapshot().ConfirmedIp == "203.0.113.25");
         Assert.True(Send(engine, "pause", token).Ok);
         var config = Config(); config.Hostname = "cabin.dynhost.example"; config.Password = "";
@@ -123,9 +132,7 @@ public sealed class EngineTests : IDisposable
     [Fact]
     public void CheckLoopReportsTheAddressAndCheckWakesItEarly()
     {
-        int calls = 0;
-        using var engine = SetUp(out string token, new Handler(_ => { Interlocked.Increment(ref calls); return Handler.Text("good 203.0.113.25"); }));
-        engine.Start();
+        using var engine = Running(out string token, _ => Task.FromResult(Handler.Text("good 203.0.113.25")));
         WaitFor(() => engine.Snapshot().State == "Operational");
         var status = engine.Snapshot();
         Assert.Equal(("203.0.113.25", now.AddSeconds(60).ToString("o")), (status.ConfirmedIp, status.NextCheckUtc));
@@ -181,9 +188,7 @@ public sealed class EngineTests : IDisposable
     public void ACheckResultFromBeforeAPauseIsDiscarded()
     {
         var held = new TaskCompletionSource<bool>();
-        int calls = 0;
-        using var engine = SetUp(out string token, new Handler(async _ => Interlocked.Increment(ref calls) == 1 && await held.Task ? Handler.Text("good 203.0.113.25") : Handler.Text("badauth")));
-        engine.Start();
+        using var engine = Running(out string token, async call => call == 1 && await held.Task ? Handler.Text("good 203.0.113.25") : Handler.Text("badauth"));
         WaitFor(() => calls == 1);
         Assert.True(Send(engine, "pause", token).Ok);
         held.SetResult(true);
