@@ -9,13 +9,11 @@ internal static class Theme
 
     public static Label Label(string text, float size, bool bold = false) => new() { Text = text, AutoSize = true, Font = new("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular) };
 
-    public static Button Button(string text, bool primary = false)
+    public static Button Button(string text, bool primary = false) => new()
     {
-        Button button = new() { Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, Padding = new(8, 4, 8, 4) };
-        button.BackColor = primary ? Green : Color.White;
-        button.ForeColor = primary ? Color.White : Navy;
-        return button;
-    }
+        Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, Padding = new(8, 4, 8, 4),
+        BackColor = primary ? Green : Color.White, ForeColor = primary ? Color.White : Navy
+    };
 
     /// <summary>
     /// The window and notification-area icon. The embedded file is a blank placeholder until the
