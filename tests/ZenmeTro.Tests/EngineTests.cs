@@ -141,6 +141,21 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void ResumeWakesTheCheckLoopOnceATenSecondBurst()
+    {
+        using var engine = Running(out _, _ => Task.FromResult(Handler.Text("good 203.0.113.25")));
+        WaitFor(() => engine.Snapshot().State == "Operational");
+        engine.NetworkResumed();
+        WaitFor(() => calls == 2 && engine.Snapshot().State == "Operational");
+        engine.NetworkResumed();
+        Thread.Sleep(500);
+        Assert.Equal(2, calls);
+        now = now.AddSeconds(10);
+        engine.NetworkResumed();
+        WaitFor(() => calls == 3);
+    }
+
+    [Fact]
     public void SetupIsRefusedUnlessAllowedValidAndFirst()
     {
         var engine = Engine();
