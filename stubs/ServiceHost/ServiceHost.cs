@@ -1,7 +1,7 @@
 // Stand-in for the Service Control Manager and the Windows pipe security, so the service runs here
 // under Mono. It does what UpdaterService.OnStart does with the project's own classes, but serves
-// the pipe without PipeSecurity and creates the settings folder without its ACL (both Windows-only),
-// and records its pid for the SCM stand-in in stubs/win32.
+// the pipe without PipeSecurity (its socket open to every local user) and creates the settings
+// folder without its ACL (both Windows-only), and records its pid for the SCM stand-in in stubs/win32.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -40,6 +40,8 @@ internal static class ServiceHost
             try
             {
                 using var pipe = new NamedPipeServerStream(Product.PipeName, PipeDirection.InOut, 4, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 16384, 16384);
+                // As the Interactive rule of LocalPipeServer.Security(): other local users may read and write.
+                Syscall.chmod(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + Product.PipeName), FilePermissions.DEFFILEMODE);
                 await pipe.WaitForConnectionAsync(stop);
                 var request = Product.Json().Deserialize<RpcRequest>(await PipeFrames.ReadAsync(pipe, stop));
                 // The caller comes from the connection: RunAsClient takes on the peer's Unix user.
