@@ -10,7 +10,7 @@ internal sealed partial class UpdaterService : ServiceBase
 
     public UpdaterService()
     {
-        ServiceName = "ZenmeTroUpdater";
+        ServiceName = Product.ServiceName;
         CanHandlePowerEvent = true;
         CanShutdown = true;
         AutoLog = true;
