@@ -86,11 +86,11 @@ namespace ZenmeTro.Core
             ClientVersion.Parse(release.Version);
             foreach (bool is64 in new[] { false, true })
             {
-                ReleaseInstaller d = release.Installer(is64);
+                ReleaseInstaller installer = release.Installer(is64);
                 string url = "https://ddns.rip/downloads/DDNS.rip-Setup-" + release.Version + (is64 ? "-x64.exe" : "-x86.exe");
                 // The size limits let the size check in DownloadAsync rely on SizeBytes being
                 // between 2 bytes and 32 MiB.
-                if (d == null || d.Url != url || !Regex.IsMatch(d.Sha256 ?? "", "\\A[0-9a-fA-F]{64}\\z") || d.SizeBytes < 2 || d.SizeBytes > MaxInstallerBytes)
+                if (installer == null || installer.Url != url || !Regex.IsMatch(installer.Sha256 ?? "", "\\A[0-9a-fA-F]{64}\\z") || installer.SizeBytes < 2 || installer.SizeBytes > MaxInstallerBytes)
                     throw new InvalidDataException("The update server returned an invalid installer. Nothing has been installed.");
             }
         }
