@@ -41,7 +41,7 @@ namespace ZenmeTro.Core {
                 // Older saved state without an identity gets one created and saved at once, so the
                 // installation id stays the same across restarts.
                 if (saved != null && saved.Identity == null) { saved.Identity = InstallationIdentity.Create(); store.Save(saved); }
-            } catch (Exception ex) when (ex is System.IO.IOException || ex is System.Security.Cryptography.CryptographicException || ex is ArgumentException || ex is NullReferenceException || ex is FormatException) {
+            } catch (Exception ex) when (ex is System.IO.IOException || ex is CryptographicException || ex is ArgumentException || ex is NullReferenceException || ex is FormatException) {
                 loadFailed = true; saved = null;
                 status.State = "Configuration error";
                 status.Message = "Saved configuration cannot be read. Repair the installation or uninstall and reinstall. Configuration has not been reset.";
@@ -51,7 +51,7 @@ namespace ZenmeTro.Core {
         public void Start() {
             NetworkChange.NetworkAddressChanged += OnNetworkChanged;
             NetworkChange.NetworkAvailabilityChanged += OnAvailabilityChanged;
-            worker = Task.Run((Func<Task>)RunAsync);
+            worker = Task.Run(RunAsync);
         }
         private void ApplyStatus() { status.InstallationId = saved.Identity.Id; status.Configured = true; status.Hostname = saved.Config.Hostname; status.IntervalSeconds = saved.Config.IntervalSeconds; status.Paused = saved.Config.Paused; status.State = saved.Config.Paused ? "Paused" : "Connecting"; status.Message = saved.Config.Paused ? "Updates are paused. Resume to keep this hostname current." : "Connecting securely to DynHost…"; status.NextCheckUtc = null; }
         public ClientStatus Snapshot() { lock (gate) return status.Copy(); }

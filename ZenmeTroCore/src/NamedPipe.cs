@@ -32,7 +32,7 @@ namespace ZenmeTro.Core {
         /// </summary>
         private readonly Task[] listeners = new Task[4];
         public LocalPipeServer(ClientEngine engine) { this.engine = engine; }
-        public void Start() { for (int i = 0; i < listeners.Length; i++) listeners[i] = Task.Run((Func<Task>)ListenAsync); }
+        public void Start() { for (int i = 0; i < listeners.Length; i++) listeners[i] = Task.Run(ListenAsync); }
         public static PipeSecurity Security() {
             var security = new PipeSecurity();
             // Inherited rules are removed, so only the rules below apply. The Deny on NetworkSid
@@ -46,7 +46,7 @@ namespace ZenmeTro.Core {
         }
         private async Task ListenAsync() {
             while (!stop.IsCancellationRequested) {
-                int restart = 0;
+                bool restart = false;
                 try {
                     using (var pipe = new NamedPipeServerStream(Product.PipeName, PipeDirection.InOut, 4, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 16384, 16384, Security())) {
                         await pipe.WaitForConnectionAsync(stop.Token).ConfigureAwait(false);
@@ -64,10 +64,10 @@ namespace ZenmeTro.Core {
                                 await PipeFrames.WriteAsync(pipe, Product.Json().Serialize(reply), CancellationToken.None).ConfigureAwait(false);
                             } }
                     }
-                } catch (Exception ex) when (ex is IOException || ex is OperationCanceledException || ex is ObjectDisposedException || ex is ArgumentException || ex is InvalidOperationException || ex is UnauthorizedAccessException) { restart = 1; }
+                } catch (Exception ex) when (ex is IOException || ex is OperationCanceledException || ex is ObjectDisposedException || ex is ArgumentException || ex is InvalidOperationException || ex is UnauthorizedAccessException) { restart = true; }
                 // A short delay after a failure keeps a listener from spinning when pipe creation
                 // keeps failing.
-                if (restart == 1 && !stop.IsCancellationRequested) await Task.Delay(150).ConfigureAwait(false);
+                if (restart && !stop.IsCancellationRequested) await Task.Delay(150).ConfigureAwait(false);
             }
         }
         public void Dispose() { stop.Cancel(); try { Task.WaitAll(listeners, 3000); } catch (AggregateException) { } }
@@ -77,7 +77,7 @@ namespace ZenmeTro.Core {
             using (var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(10))) {
                 // Impersonation level is required so the server can read the caller's identity in
                 // RunAsClient.
-                using (var pipe = new NamedPipeClientStream(".", Product.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation)) {
+                using (var pipe = new NamedPipeClientStream(".", Product.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Impersonation)) {
                     try {
                         await pipe.ConnectAsync(3000, deadline.Token).ConfigureAwait(false);
                         // Verify that the pipe server is the running service registered in the Service Control Manager.

@@ -58,8 +58,7 @@ namespace ZenmeTro.Core
                         // as permanent.
                         if ((int)response.StatusCode >= 300 && (int)response.StatusCode <= 399) return UpdateResult.Error("The update server returned a redirect. Credentials were not forwarded.", true);
                         if (!response.IsSuccessStatusCode) return UpdateResult.Error("Server has not confirmed DNS yet (HTTP " + (int)response.StatusCode + "). Will retry.");
-                        UpdateResult result = Parse(body);
-                        return result;
+                        return Parse(body);
                     }
                 }
                 catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { return UpdateResult.Error("The connection timed out. Will retry automatically."); }

@@ -46,7 +46,7 @@ internal sealed class MainWindow : Form
         header.ColumnStyles.Add(new(SizeType.AutoSize));
         var logo = new PictureBox { Image = Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Size = new(40,40), Anchor = AnchorStyles.Left, Margin = new(0,0,14,0) };
         var title = Theme.Label("DDNS.rip", 22, true); title.ForeColor = Color.White;
-        var subtitle = Theme.Label($"DYNAMIC UPDATE CLIENT", 9); subtitle.ForeColor = Color.FromArgb(126,218,185);
+        var subtitle = Theme.Label("DYNAMIC UPDATE CLIENT", 9); subtitle.ForeColor = Color.FromArgb(126,218,185);
         var titlePanel = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill, Margin = Padding.Empty }; titlePanel.Controls.Add(title); titlePanel.Controls.Add(subtitle);
         // Update checks send the session token, so they stay off until setup completes.
         checkUpdates.Anchor = AnchorStyles.Right; checkUpdates.Margin = Padding.Empty; checkUpdates.Enabled = !setup;
